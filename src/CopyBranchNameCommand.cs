@@ -45,14 +45,12 @@ namespace CopyBranchName
             {
                 var command = new CopyBranchNameCommand(package);
 
-                // Ids 256 and 257 must match the command ids declared in the menu resource of the
-                // same command set.
-                var menuCommandId = new CommandID(PackageGuids.CopyBranchNameCmdSet, 256);
+                var menuCommandId = new CommandID(PackageGuids.CopyBranchNameCmdSet, PackageIds.CopyBranchNameCommand);
                 var menuItem = new OleMenuCommand(new EventHandler(command.Execute), menuCommandId);
                 menuItem.BeforeQueryStatus += command.OnBeforeQueryStatus;
                 commandService.AddCommand(menuItem);
 
-                var selectedMenuCommandId = new CommandID(PackageGuids.CopyBranchNameCmdSet, 257);
+                var selectedMenuCommandId = new CommandID(PackageGuids.CopyBranchNameCmdSet, PackageIds.CopySelectedBranchNameCommand);
                 var selectedMenuItem = new OleMenuCommand(new EventHandler(command.ExecuteSelected), selectedMenuCommandId);
                 selectedMenuItem.BeforeQueryStatus += command.OnBeforeQueryStatusSelected;
                 commandService.AddCommand(selectedMenuItem);
