@@ -8,10 +8,10 @@ using Task = System.Threading.Tasks.Task;
 namespace CopyBranchName
 {
     [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
-    [InstalledProductRegistration("Copy Branch Name", "Copy the current Git branch name to the clipboard from the Git menu, the right-click Git submenu, document tabs or Ctrl+Shift+Alt+B. Right-click any branch in the Git Repository window or branch picker to copy that one.", "1.0.4")]
+    [InstalledProductRegistration(Vsix.Name, Vsix.Description, Vsix.Version)]
     [ProvideMenuResource("Menus.ctmenu", 1)]
-    [ProvideAutoLoad("{D8CDD15A-D1F0-4AD5-B0F4-2DE654546D5B}", PackageAutoLoadFlags.BackgroundLoad)]
-    [Guid("fd86fbd7-d932-4a69-812a-4b2084f3f754")]
+    [ProvideAutoLoad(PackageGuids.UICONTEXT_RepositoryOpenString, PackageAutoLoadFlags.BackgroundLoad)]
+    [Guid(PackageGuids.CopyBranchNameString)]
     public sealed class CopyBranchNamePackage : AsyncPackage
     {
         /// <summary>
