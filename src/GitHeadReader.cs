@@ -113,10 +113,10 @@ namespace CopyBranchName
                 var refName = headContent.Substring(SymbolicRefPrefix.Length).Trim();
                 // The reftable placeholder and any ref outside "refs/heads/" become Unknown,
                 // keeping the ref name as the value.
-                var branchReported = refName != ReftablePlaceholder ? TryGetBranchName(refName) : null;
+                var branchName = refName != ReftablePlaceholder ? TryGetBranchName(refName) : null;
 
-                return branchReported != null
-                    ? new GitHead(workTreeRoot, GitHeadKind.Branch, branchReported)
+                return branchName != null
+                    ? new GitHead(workTreeRoot, GitHeadKind.Branch, branchName)
                     : new GitHead(workTreeRoot, GitHeadKind.Unknown, refName);
             }
 
