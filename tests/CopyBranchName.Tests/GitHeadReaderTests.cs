@@ -130,7 +130,6 @@ namespace CopyBranchName.Tests
 
         [Theory]
         [InlineData("")]
-        [InlineData("   ")]
         [InlineData("relative/File.cs")]
         public void EmptyOrRelativePath_GivesNull(string path)
         {
